@@ -1,0 +1,66 @@
+using System;
+using Autofac;
+using Plugin.App.Interfaces;
+using Plugin.App.Services;
+using Plugin.Sdk;
+using Plugin.Sdk.Interfaces;
+using Resto.Front.Api.Attributes;
+using IContainer = Autofac.IContainer;
+
+namespace Plugin
+{
+
+    [PluginLicenseModuleId(21016318)]
+    public sealed class EntryPoint : EntryPointWpfV8<FrontPlugin, GeneralConstantsService>
+    {
+        protected override Serilog.LoggerConfiguration GetLoggerConfiguration()
+        {
+            return new Serilog.LoggerConfiguration();
+        }
+
+        public override ContainerBuilder PreBuild(ContainerBuilder builder, System.Reflection.Assembly assembly)
+        {
+            return base.PreBuild(builder, assembly);
+        }
+    }
+
+    public class FrontPlugin : IFrontPlugin
+    {
+        public System.Collections.Generic.Dictionary<string, string> GetTags(IComponentContext context)
+        {
+            return new System.Collections.Generic.Dictionary<string, string>();
+        }
+
+        public void Configuration(ContainerBuilder builder)
+        {
+            // Регистрация сервиса кеширования с синглтоном
+            builder.Register(context => new LazyCache.CachingService()).As<LazyCache.IAppCache>().SingleInstance();
+            
+            // Регистрация ContextService как IContextService
+            builder.RegisterType<ContextService>()
+                .As<IContextService>()
+                .SingleInstance();
+
+            // Регистрация LoyaltyService как ILoyaltyService
+            builder.RegisterType<LoyaltyService>()
+                .As<ILoyaltyService>()
+                .SingleInstance();
+
+
+            // Регистрация FlatterApplicationService
+            builder.RegisterType<FlatterApplicationService>()
+                .As<IFlatterApplicationService>()
+                .SingleInstance();
+        }
+
+        public void Run(IContainer container, System.Reactive.Disposables.CompositeDisposable subscription)
+        {
+            var loyaltyService = container.Resolve<ILoyaltyService>();
+            Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", System.IO.Path.Combine(@"C:\Users\user\AppData\Roaming\iiko\CashServer\PluginConfigs\Resto.Front.Api.Debug", @"UserDataFolder"));
+        }
+
+        public void Stop(IContainer container)
+        {
+        }
+    }
+}
