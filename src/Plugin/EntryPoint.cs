@@ -1,9 +1,12 @@
 using System;
+using System.Linq;
 using Autofac;
 using Plugin.App.Interfaces;
+using Plugin.App.Models.Config;
 using Plugin.App.Services;
 using Plugin.Sdk;
 using Plugin.Sdk.Interfaces;
+using Plugin.Sdk.Services;
 using Resto.Front.Api.Attributes;
 using IContainer = Autofac.IContainer;
 
@@ -56,6 +59,13 @@ namespace Plugin
         public void Run(IContainer container, System.Reactive.Disposables.CompositeDisposable subscription)
         {
             var loyaltyService = container.Resolve<ILoyaltyService>();
+            var contextService = container.Resolve<IContextService>();
+            var configurationService = container.Resolve<RemoteConfigurationService<GuestScreenConfig>>();
+            subscription.Add(contextService.ContextChanged.Subscribe(_ =>
+            {
+                foreach (var connection in configurationService.Get().AppSettings.Connections.Where(c => !c.Disconnected))
+                    contextService.SendContext(connection.TerminalId, connection.ComponentKey);
+            }));
             Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", System.IO.Path.Combine(@"C:\Users\user\AppData\Roaming\iiko\CashServer\PluginConfigs\Resto.Front.Api.Debug", @"UserDataFolder"));
         }
 

@@ -2,7 +2,6 @@ using Autofac;
 using Plugin.App.Interfaces;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
-using Plugin.Sdk.Wpf.Enums;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
 using Resto.Front.Api;

@@ -25,9 +25,6 @@ using Resto.Front.Api.UI;
 using Serilog;
 using TerminalService.Sdk.Extensions;
 using TerminalService.Sdk.Interfaces;
-using TerminalService.Sdk.Models;
-using TerminalService.Sdk.Models.Terminals;
-using TerminalService.Sdk.Models.Terminals.ComponentActions;
 
 namespace Plugin.App.Services
 {

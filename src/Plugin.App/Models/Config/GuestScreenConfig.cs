@@ -45,6 +45,11 @@ namespace Plugin.App.Models.Config
     {
         public string BuildName { get; set; } = "windows";
 
+        /// <summary>
+        /// Источник обновлений приложения: папка (file://) или http-адрес
+        /// </summary>
+        public string UpdateSource { get; set; }
+
         private const int MinSessionMinutes = 2;
         private const int MinPluginMinutes = 120;
         private const int PluginExtraMinutes = 60;

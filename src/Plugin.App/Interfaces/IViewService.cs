@@ -1,0 +1,9 @@
+namespace Plugin.App.Interfaces
+{
+    public interface IViewService
+    {
+        void ShowGuestScreenConnection();
+
+        void ShowGuestScreenConfigurator();
+    }
+}
