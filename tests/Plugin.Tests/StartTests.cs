@@ -22,7 +22,7 @@ namespace Plugin.Tests
             Assert.Equal(new[] { "21016318/GuestScreenLoyalty/UpdateContext" }, operations.ExternalOperations.Keys);
 
             front.Show(new Order { Number = 7, Items = new[] { new ProductItem { Product = new Product { Name = "Чай" }, Price = 100 } } });
-            var context = front.WaitForContext(c => (string)c["order"]?["number"] == "7");
+            var context = front.WaitForContext(c => (string)c.SelectToken("order.number") == "7");
             Assert.Equal("Чай", (string)context["order"]["orderItems"][0]["primary"]["name"]);
             Assert.All(front.Terminal.Tasks, t => Assert.Equal(("gs_update_context", "gs"), (t.Type, t.ComponentKey)));
 
