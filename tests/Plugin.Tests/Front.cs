@@ -27,11 +27,21 @@ namespace Plugin.Tests
         public Front(Action<GuestScreenConfig> configure = null)
         {
             Host = new FrontHost(Configs);
-            var config = new GuestScreenConfig();
-            config.UiConstants.GreetingText = "Привет";
-            config.AppSettings.Connections.Add(new AppConnection { TerminalId = DeviceId, ComponentKey = "gs" });
-            configure?.Invoke(config);
-            new RemoteConfigurationService<GuestScreenConfig>().Save(config);
+            Configure(config =>
+            {
+                config.UiConstants.GreetingText = "Привет";
+                config.AppSettings.Connections.Add(new AppConnection { TerminalId = DeviceId, ComponentKey = "gs" });
+                configure?.Invoke(config);
+            });
+        }
+
+        /// <summary>Changes the saved config, as the maker's backend does.</summary>
+        public void Configure(Action<GuestScreenConfig> change)
+        {
+            var configuration = new RemoteConfigurationService<GuestScreenConfig>();
+            var config = configuration.Get();
+            change(config);
+            configuration.Save(config);
         }
 
         public string Configs => Path.Combine(Root, "configs");
