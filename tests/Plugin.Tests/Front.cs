@@ -102,7 +102,7 @@ namespace Plugin.Tests
             var appLog = Path.Combine(Configs, "GuestScreenApp.log");
             if (File.Exists(appLog))
                 foreach (var pid in File.ReadAllLines(appLog))
-                    try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (ArgumentException) { }
+                    try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (SystemException) { } // exited already
         }
     }
 }
