@@ -1,6 +1,8 @@
 // Stand-in for the maker's Plugin.Sdk.Wpf: the dialog service, the router screen of a dialog window, the
 // admin PIN check, a converter, the theme and two controls. Plain WPF; it compiles here and runs on Windows.
 using System;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -43,7 +45,7 @@ namespace Plugin.Sdk.Wpf
 
         public DialogService(ILifetimeScope scope) => _scope = scope;
 
-        public void ShowDialog<TViewModel>() where TViewModel : class
+        public void ShowDialog<TViewModel>() where TViewModel : class => OnStaThread(() =>
         {
             var window = new Window { SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             var viewModel = _scope.Resolve<TViewModel>(TypedParameter.From<IScreen>(new AppRouterScreen(window)));
@@ -51,9 +53,9 @@ namespace Plugin.Sdk.Wpf
             view.ViewModel = viewModel;
             window.Content = view;
             window.ShowDialog();
-        }
+        });
 
-        public void ShowNotification(string title, string message, string button)
+        public void ShowNotification(string title, string message, string button) => OnStaThread(() =>
         {
             var window = new Window { Title = title, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             var close = new Button { Content = button, HorizontalAlignment = HorizontalAlignment.Right };
@@ -63,6 +65,34 @@ namespace Plugin.Sdk.Wpf
             panel.Children.Add(close);
             window.Content = panel;
             window.ShowDialog();
+        });
+
+        /// <summary>WPF windows need an STA thread; a plugins-menu callback may come on any thread.</summary>
+        private static void OnStaThread(Action show)
+        {
+            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
+            {
+                show();
+                return;
+            }
+
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    show();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
         }
     }
 }

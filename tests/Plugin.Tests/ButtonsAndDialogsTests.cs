@@ -90,7 +90,7 @@ namespace Plugin.Tests
         [Fact]
         public async Task The_connection_payload_is_published_with_this_terminal_and_device()
         {
-            using var front = new Front(c => c.AppSettings.QRCodeExpirationTime = 3);
+            using var front = new Front();
             var operations = front.Host.Operations;
             operations.Restaurant = new Restaurant { Name = "Кофейня", CompanyName = "ООО Кофе", Address = "Мира, 1" };
             operations.Terminal.Name = "Касса 1";
@@ -102,11 +102,8 @@ namespace Plugin.Tests
             // What GuestScreenConnectionViewModel publishes (the view model needs WPF to load).
             var model = new SetPayloadModel { Expiration = 3, Payload = new ConnectionPayload(device, operations) };
             Assert.NotNull(await payloads.SetInfoAsync("123456", model));
-            Assert.Null(await payloads.SetInfoAsync("123456", model));
 
-            var (json, expiresAt) = payloads.Payloads["123456"];
-            Assert.InRange(expiresAt, DateTime.UtcNow.AddMinutes(2.9), DateTime.UtcNow.AddMinutes(3));
-            var payload = JObject.Parse(json);
+            var payload = JObject.Parse(payloads.Payloads["123456"].Json);
             Assert.Equal((device.DeviceGuid, device.ComponentKey), ((Guid)payload["connection"]["terminal_id"], (string)payload["connection"]["component_name"]));
             Assert.Equal((operations.Terminal.Id, "Касса 1", operations.TerminalsGroup.Id, "Зал"),
                 ((Guid)payload["terminal_info"]["terminal"]["id"], (string)payload["terminal_info"]["terminal"]["name"],

@@ -83,6 +83,7 @@ namespace Plugin.App.Services
                 Directory.Delete(AppDirectory, true);
             Directory.Move(build, AppDirectory);
             Directory.Delete(unpacked, true);
+            File.Delete(file);
             File.WriteAllLines(InstalledFile, new[] { version, buildName });
             _logger.Information("Установлена версия {Version} приложения, сборка {Build}", version, buildName);
         }
