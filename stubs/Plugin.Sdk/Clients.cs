@@ -17,7 +17,7 @@ namespace TerminalService.Sdk.Interfaces
 {
     public interface ITerminalService
     {
-        Task<Guid> CreateTaskAsync(Guid terminalId, string componentKey, string type, object payload);
+        Task CreateTaskAsync(Guid terminalId, string componentKey, string type, object payload);
     }
 
     /// <summary>This POS as a device of the terminal service.</summary>
@@ -56,7 +56,6 @@ namespace TerminalService.Sdk
 {
     public sealed class TerminalTask
     {
-        public Guid Id { get; set; }
         public Guid TerminalId { get; set; }
         public string ComponentKey { get; set; }
         public string Type { get; set; }
@@ -68,18 +67,16 @@ namespace TerminalService.Sdk
     {
         public ConcurrentQueue<TerminalTask> Tasks { get; } = new ConcurrentQueue<TerminalTask>();
 
-        public Task<Guid> CreateTaskAsync(Guid terminalId, string componentKey, string type, object payload)
+        public Task CreateTaskAsync(Guid terminalId, string componentKey, string type, object payload)
         {
-            var task = new TerminalTask
+            Tasks.Enqueue(new TerminalTask
             {
-                Id = Guid.NewGuid(),
                 TerminalId = terminalId,
                 ComponentKey = componentKey,
                 Type = type,
                 Payload = JsonConvert.SerializeObject(payload)
-            };
-            Tasks.Enqueue(task);
-            return Task.FromResult(task.Id);
+            });
+            return Task.CompletedTask;
         }
     }
 
@@ -120,10 +117,9 @@ namespace Clients.Payload.Models
         public object Payload { get; set; }
     }
 
+    /// <summary>The answer to a payload that was kept.</summary>
     public sealed class SetPayloadResult
     {
-        public string Key { get; set; }
-        public DateTime ExpiresAt { get; set; }
     }
 }
 
@@ -149,7 +145,7 @@ namespace Clients.Payload
             var now = DateTime.UtcNow;
             var entry = (JsonConvert.SerializeObject(model.Payload), now.AddMinutes(model.Expiration));
             var stored = Payloads.AddOrUpdate(key, entry, (_, old) => old.ExpiresAt > now ? old : entry);
-            return Task.FromResult(stored == entry ? new SetPayloadResult { Key = key, ExpiresAt = entry.Item2 } : null);
+            return Task.FromResult(stored == entry ? new SetPayloadResult() : null);
         }
     }
 }

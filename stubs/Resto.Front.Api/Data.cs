@@ -24,7 +24,6 @@ namespace Resto.Front.Api.Data.Assortment
 
     public sealed class Service
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
     }
 }
@@ -127,7 +126,6 @@ namespace Resto.Front.Api.Data.Brd
 {
     public interface IClient
     {
-        Guid Id { get; }
         string Name { get; }
         string Surname { get; }
         string CardNumber { get; }
@@ -184,7 +182,6 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface IUser
     {
-        string Name { get; }
         bool IsAdministrator { get; }
     }
 }

@@ -143,7 +143,6 @@ namespace Resto.Front.Api.Host
 
     public sealed class User : IUser
     {
-        public string Name { get; set; }
         public string Pin { get; set; }
         public bool IsAdministrator { get; set; }
     }

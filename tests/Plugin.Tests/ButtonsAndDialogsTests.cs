@@ -57,7 +57,7 @@ namespace Plugin.Tests
         public void The_connection_button_asks_an_administrators_pin_and_opens_the_dialog()
         {
             using var front = new Front();
-            front.Host.Operations.Users.Add(new User { Name = "Админ", Pin = "1111", IsAdministrator = true });
+            front.Host.Operations.Users.Add(new User { Pin = "1111", IsAdministrator = true });
             front.Start();
             var viewManager = new ViewManager { Pin = "1111" };
 
@@ -71,8 +71,8 @@ namespace Plugin.Tests
         public void The_connection_dialog_opens_for_administrators_only_and_the_DEV_button_for_dev_and_test_builds()
         {
             using var front = new Front();
-            front.Host.Operations.Users.Add(new User { Name = "Админ", Pin = "1111", IsAdministrator = true });
-            front.Host.Operations.Users.Add(new User { Name = "Кассир", Pin = "2222" });
+            front.Host.Operations.Users.Add(new User { Pin = "1111", IsAdministrator = true });
+            front.Host.Operations.Users.Add(new User { Pin = "2222" });
             var (handler, dialogs) = Buttons(front, "test");
             Assert.Equal(new[] { DevButton, ConnectionButton }, front.Host.Operations.PluginsMenu.Select(b => b.Caption));
 
