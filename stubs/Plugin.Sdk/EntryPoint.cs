@@ -73,7 +73,7 @@ namespace Plugin.Sdk
             }
             catch (ReflectionTypeLoadException e)
             {
-                types = e.Types.Where(t => t != null).ToArray();
+                types = e.Types.Where(t => t != null).ToArray(); // the views, where WPF's assemblies are not there
             }
 
             types = types.Where(t => t.IsClass && !t.IsAbstract && Loads(t)).ToArray();

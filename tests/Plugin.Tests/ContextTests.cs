@@ -28,7 +28,8 @@ namespace Plugin.Tests
         private static ModifierItem Modifier(string name, decimal price, bool deleted = false) =>
             new ModifierItem { Product = new Product { Name = name }, Price = price, Deleted = deleted };
 
-        private static IDisposable Companion(Front front, Func<Guid, LoyaltyData> getLoyaltyData) =>
+        /// <summary>The companion loyalty plugin's GetLoyaltyData.</summary>
+        internal static IDisposable Companion(Front front, Func<Guid, LoyaltyData> getLoyaltyData) =>
             front.Host.Operations.RegisterExternalOperation<Guid, LoyaltyData>("GuestScreenLoyalty", "GetLoyaltyData",
                 request => getLoyaltyData(request.Item1), Logger.None);
 
@@ -188,8 +189,8 @@ namespace Plugin.Tests
             front.Start();
             var ignored = new Product { Name = "Пакет" };
             var asked = new List<Guid>();
-            using var companion = front.Host.Operations.RegisterExternalOperation<Guid, LoyaltyData>("GuestScreenLoyalty", "GetLoyaltyData",
-                request => { asked.Add(request.Item1); return new LoyaltyData { ClientPointsTotal = 120, IgnoredProductsIds = new List<Guid> { ignored.Id } }; }, Logger.None);
+            using var companion = ContextTests.Companion(front,
+                orderId => { asked.Add(orderId); return new LoyaltyData { ClientPointsTotal = 120, IgnoredProductsIds = new List<Guid> { ignored.Id } }; });
             var order = new Order
             {
                 Number = 60,
@@ -215,8 +216,7 @@ namespace Plugin.Tests
             using var front = new Front(c => c.UiConstants.Promotions.Add(new Promotion { Name = "Кофе дня" }));
             front.Start();
             var asked = 0;
-            using var companion = front.Host.Operations.RegisterExternalOperation<Guid, LoyaltyData>("GuestScreenLoyalty", "GetLoyaltyData",
-                _ => { asked++; return new LoyaltyData { ClientPointsTotal = 120 }; }, Logger.None);
+            using var companion = ContextTests.Companion(front, _ => { asked++; return new LoyaltyData { ClientPointsTotal = 120 }; });
 
             front.Show(new Order { Number = 70 });
             var context = front.WaitForContext(c => (string)c.SelectToken("order.number") == "70");
