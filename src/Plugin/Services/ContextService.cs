@@ -368,7 +368,7 @@ namespace Plugin.App.Services
                         };
 
                         _logger.Information("Сбор лояльности для конекста заказа {Num}:{Id} завершен, время работы - {Sw} ms", 
-                            order?.Id, order?.Number, sw.Elapsed.TotalMilliseconds);
+                            order?.Number, order?.Id, sw.Elapsed.TotalMilliseconds);
                         
                         GuestScreenContext.Order.Id = order.Id;
                         GuestScreenContext.Order.Number = GerOrderNumber(order);
@@ -388,7 +388,7 @@ namespace Plugin.App.Services
 
                     NotifyChanged();
                     _logger.Information("Сбор контекста для заказа {Num}:{Id} завершен, время работы - {Sw} ms", 
-                        order?.Id, order?.Number, sw.Elapsed.TotalMilliseconds);
+                        order?.Number, order?.Id, sw.Elapsed.TotalMilliseconds);
                 }
                 catch (Exception e)
                 {
