@@ -12,27 +12,27 @@ using Plugin.App.Models.Config;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Serilog;
 using Splat;
 
 namespace Plugin.App.Wpf.ViewModels
 {
-    public class GuestScreenConfiguratorViewModel : ReactiveObject, IRoutableViewModel, IEnableLogger
+    public partial class GuestScreenConfiguratorViewModel : ReactiveObject, IRoutableViewModel, IEnableLogger
     {
         private readonly ILogger _logger;
         private readonly RemoteConfigurationService<GuestScreenConfig> _configurationService;
         private readonly CompositeDisposable _compositeDisposable = new CompositeDisposable();
         private readonly CancellationTokenSource _tokenSource = new CancellationTokenSource();
         private GuestScreenConfig _config;
-        [Reactive] public bool PluginEnabled { get; set; }
-        [Reactive] public string AppBuildName{ get; set; }
-        [Reactive] public string AppSessionTimeout  { get; set; }
-        [Reactive] public bool AppEnabled { get; set; }
-        [Reactive] public bool LoyaltyEnabled { get; set; }
-        [Reactive] public bool BonusSpendEnabled { get; set; }
-        [Reactive] public bool BonusEarnEnabled { get; set; }
-        [Reactive] public string Subs { get; set; }
+        [Reactive] public partial bool PluginEnabled { get; set; }
+        [Reactive] public partial string AppBuildName{ get; set; }
+        [Reactive] public partial string AppSessionTimeout  { get; set; }
+        [Reactive] public partial bool AppEnabled { get; set; }
+        [Reactive] public partial bool LoyaltyEnabled { get; set; }
+        [Reactive] public partial bool BonusSpendEnabled { get; set; }
+        [Reactive] public partial bool BonusEarnEnabled { get; set; }
+        [Reactive] public partial string Subs { get; set; }
 
         private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 

@@ -1,6 +1,6 @@
-// Stand-in for the maker's TerminalService.Sdk, Clients.Payload and Awesome.Worker.Base, and for
-// ReactiveUI.Fody's [Reactive] attribute (no weaving). The terminal service (a server that commands the
-// devices) and the payload server can't be had: their tasks and payloads are kept in memory here.
+// Stand-in for the maker's TerminalService.Sdk, Clients.Payload and Awesome.Worker.Base. The terminal service
+// (a server that commands the devices) and the payload server can't be had: their tasks and payloads are kept
+// in memory here.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -193,14 +193,5 @@ namespace Awesome.Worker.Base
         }
 
         public void Dispose() => _timer.Dispose();
-    }
-}
-
-namespace ReactiveUI.Fody.Helpers
-{
-    /// <summary>Marks a property that ReactiveUI.Fody weaves into a notifying one (no weaving here).</summary>
-    [AttributeUsage(AttributeTargets.Property)]
-    public sealed class ReactiveAttribute : Attribute
-    {
     }
 }

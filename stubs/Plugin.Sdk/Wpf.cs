@@ -1,11 +1,12 @@
 // Stand-in for the maker's Plugin.Sdk.Wpf: the dialog service, the router screen of a dialog window, the
 // admin PIN check, a converter, the theme and two controls. Plain WPF; it compiles here and runs on Windows.
 using System;
-using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Autofac;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
@@ -45,7 +46,7 @@ namespace Plugin.Sdk.Wpf
 
         public DialogService(ILifetimeScope scope) => _scope = scope;
 
-        public void ShowDialog<TViewModel>() where TViewModel : class => OnStaThread(() =>
+        public void ShowDialog<TViewModel>() where TViewModel : class => OnUiThread(() =>
         {
             var window = new Window { SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             var viewModel = _scope.Resolve<TViewModel>(TypedParameter.From<IScreen>(new AppRouterScreen(window)));
@@ -55,7 +56,7 @@ namespace Plugin.Sdk.Wpf
             window.ShowDialog();
         });
 
-        public void ShowNotification(string title, string message, string button) => OnStaThread(() =>
+        public void ShowNotification(string title, string message, string button) => OnUiThread(() =>
         {
             var window = new Window { Title = title, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             var close = new Button { Content = button, HorizontalAlignment = HorizontalAlignment.Right };
@@ -67,32 +68,47 @@ namespace Plugin.Sdk.Wpf
             window.ShowDialog();
         });
 
-        /// <summary>WPF windows need an STA thread; a plugins-menu callback may come on any thread.</summary>
-        private static void OnStaThread(Action show)
+        /// <summary>
+        /// The plugin's one UI thread (STA, with a running dispatcher), made on first use: every window is shown
+        /// there, as ReactiveUI.WPF keeps the first dispatcher that RxApp.MainThreadScheduler meets.
+        /// </summary>
+        private static readonly Lazy<Dispatcher> UiThread = new Lazy<Dispatcher>(() =>
         {
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
+            var ready = new TaskCompletionSource<Dispatcher>();
+            var thread = new Thread(() =>
+            {
+                ready.SetResult(Dispatcher.CurrentDispatcher);
+                Dispatcher.Run();
+            }) { IsBackground = true, Name = "Plugin UI" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return ready.Task.Result;
+        });
+
+        /// <summary>Runs on the UI thread and waits; a plugins-menu callback may come on any thread.</summary>
+        private static void OnUiThread(Action show)
+        {
+            if (UiThread.Value.CheckAccess())
             {
                 show();
                 return;
             }
 
-            Exception error = null;
-            var thread = new Thread(() =>
+            // BeginInvoke and a wait of our own: Mono's Dispatcher.Invoke doesn't return.
+            var shown = new TaskCompletionSource<bool>();
+            UiThread.Value.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
             {
                 try
                 {
                     show();
+                    shown.SetResult(true);
                 }
                 catch (Exception e)
                 {
-                    error = e;
+                    shown.SetException(e);
                 }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error != null)
-                ExceptionDispatchInfo.Capture(error).Throw();
+            }));
+            shown.Task.GetAwaiter().GetResult();
         }
     }
 }

@@ -124,9 +124,16 @@ namespace Plugin.Tests
             front.Start();
             // Save and Save default call WPF's Dispatcher.Invoke(Action), which Mono's WindowsBase lacks.
             var viewModel = front.Plugin.Container.Resolve<GuestScreenConfiguratorViewModel>(TypedParameter.From<IScreen>(new Screen()));
-            Assert.True(Front.WaitFor(() => viewModel.AppBuildName == "linux"));
+            // A bound view sees the fields through their change notifications.
+            string shown = null;
+            using var binding = viewModel.WhenAnyValue(v => v.AppBuildName).Subscribe(v => shown = v);
+            Assert.True(Front.WaitFor(() => shown == "linux"));
             Assert.Equal((true, true, true, "30"), (viewModel.PluginEnabled, viewModel.LoyaltyEnabled, viewModel.AppEnabled, viewModel.AppSessionTimeout));
             Assert.Contains($"TerminalId: {Front.DeviceId}\nDeviceName: \nComponentKey: gs", viewModel.Subs);
+
+            front.Configure(c => c.AppSettings.BuildName = "ios");
+            viewModel.LoadCommand.Execute().Subscribe();
+            Assert.True(Front.WaitFor(() => shown == "ios"));
         }
     }
 }

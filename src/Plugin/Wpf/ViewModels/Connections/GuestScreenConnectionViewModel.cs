@@ -20,7 +20,7 @@ using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Attributes.JetBrains;
@@ -33,7 +33,7 @@ namespace Plugin.App.Wpf.ViewModels;
 /// <summary>
 /// Модель представления подключения устройства гостевого экрана
 /// </summary>
-public class GuestScreenConnectionViewModel : ReactiveObject, IRoutableViewModel, IEnableLogger
+public partial class GuestScreenConnectionViewModel : ReactiveObject, IRoutableViewModel, IEnableLogger
 {
     /// <summary>
     /// QR код пустой, отображаем загрузку
@@ -118,19 +118,19 @@ public class GuestScreenConnectionViewModel : ReactiveObject, IRoutableViewModel
     /// Ссылка на QR код
     /// </summary>
     [Reactive]
-    public string QRCodeValue { get; set; }
+    public partial string QRCodeValue { get; set; }
     
     /// <summary>
     /// Время после истечения которого нужно сгенерировать новый ключ
     /// </summary>
     [Reactive]
-    public TimeSpan ValueExpires { get; set; }
+    public partial TimeSpan ValueExpires { get; set; }
     
     /// <summary>
     /// QR-код
     /// </summary>
     [Reactive]
-    public BitmapImage? QRCodeImage { get; set; }
+    public partial BitmapImage? QRCodeImage { get; set; }
 
     /// <summary>
     /// Показать информацию
