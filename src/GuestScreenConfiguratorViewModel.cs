@@ -55,6 +55,7 @@ namespace Plugin.App.Wpf.ViewModels
                 .DisposeWith(_compositeDisposable);
             SaveConfigCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
             SaveDefaultCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
+            LoadCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
             LoadCommand.Execute().RunAsync(_tokenSource.Token);
         }
 

@@ -66,7 +66,7 @@ namespace Plugin
                 foreach (var connection in configurationService.Get().AppSettings.Connections.Where(c => !c.Disconnected))
                     contextService.SendContext(connection.TerminalId, connection.ComponentKey);
             }));
-            Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", System.IO.Path.Combine(@"C:\Users\user\AppData\Roaming\iiko\CashServer\PluginConfigs\Resto.Front.Api.Debug", @"UserDataFolder"));
+            Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", System.IO.Path.Combine(Resto.Front.Api.PluginContext.ConfigsDirectory, @"UserDataFolder"));
         }
 
         public void Stop(IContainer container)

@@ -42,16 +42,25 @@ namespace Plugin.Tests
         }
 
         [Fact]
-        public void Installs_the_latest_version_and_starts_the_app_once()
+        public void Installs_the_latest_version_starts_the_app_once_and_an_update_restarts_it()
         {
             using var front = StartWithSource(f => Source(f, "1.0.0", true, "windows", "linux"));
             Assert.True(Front.WaitFor(() => Starts(front).Length == 1, 10));
             Assert.Equal(new[] { "1.0.0", "windows" }, Installed(front));
             Assert.True(File.Exists(Path.Combine(front.Configs, "App", "GuestScreenApp.exe")));
 
-            front.Plugin.Container.Resolve<LaunchAppWorker>().Elapsed();
+            var worker = front.Plugin.Container.Resolve<LaunchAppWorker>();
+            worker.Elapsed();
             Thread.Sleep(1000);
             Assert.Single(Starts(front));
+
+            // The running app is stopped before its folder is replaced, and the new version is started at once.
+            var updates = Path.Combine(front.Root, "updates");
+            File.Copy(Path.Combine(updates, "1.0.0.zip"), Path.Combine(updates, "1.1.0.zip"));
+            File.WriteAllText(Path.Combine(updates, "version.txt"), "1.1.0");
+            worker.Elapsed();
+            Assert.Equal(new[] { "1.1.0", "windows" }, Installed(front));
+            Assert.True(Front.WaitFor(() => Starts(front).Length == 2, 3));
         }
 
         [Fact]

@@ -134,6 +134,11 @@ namespace Plugin.Tests
             front.Configure(c => c.AppSettings.BuildName = "ios");
             viewModel.LoadCommand.Execute().Subscribe();
             Assert.True(Front.WaitFor(() => shown == "ios"));
+
+            // A config that fails to load is logged, not thrown on to the host.
+            front.Configure(c => c.LoyaltySettings = null);
+            viewModel.LoadCommand.Execute().Subscribe(_ => { }, _ => { });
+            Assert.True(Front.WaitFor(() => front.Log.Contains("NullReferenceException")));
         }
     }
 }

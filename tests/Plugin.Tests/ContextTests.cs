@@ -143,6 +143,8 @@ namespace Plugin.Tests
             var order = new Order { Number = 50 };
             front.Show(order, pay: true);
             front.WaitForContext(c => (string)c.SelectToken("order.number") == "50");
+            // The order's changes are followed once the screen change is through.
+            Assert.True(Front.WaitFor(() => front.Log.Contains("ScreenChanged \"OrderPayScreen\" завершен")));
 
             order.Status = OrderStatus.Closed;
             front.Host.ChangeOrder(order);
@@ -204,6 +206,7 @@ namespace Plugin.Tests
             var loyalty = context["order"]["loyalty"];
             Assert.Equal((120, "Сканируйте QR", "Кофе дня"), ((int)loyalty["clientPointsTotal"], (string)loyalty["anonymousGreetingText"], (string)loyalty["promotions"][0]["name"]));
             Assert.Equal(new[] { "Чай" }, context["order"]["orderItems"].Select(i => (string)i["primary"]["name"]));
+            Assert.True(Front.WaitFor(() => front.Log.Contains("ScreenChanged \"OrderEditScreen\" завершен")));
 
             Assert.Equal("OK", UpdateContext(front, new LoyaltyData { ClientPointsAvailable = 77, ExceptedDiscount = 10 }));
             context = front.WaitForContext(c => (int)c["order"]["loyalty"]["clientPointsAvailable"] == 77);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Plugin.App.Models.Config;
 using Resto.Front.Api.Data.Assortment;
@@ -16,6 +17,7 @@ namespace Plugin.Tests
                 new AppConnection { TerminalId = Guid.NewGuid(), ComponentKey = "old", Disconnected = true }));
             var operations = front.Host.Operations;
             front.Start();
+            Assert.Equal(Path.Combine(front.Configs, "UserDataFolder"), Environment.GetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER"));
 
             Assert.Equal(new[] { "DEV | Конфигурация GuestScreen", "Гостевой экран. Подключение приложения" },
                 operations.PluginsMenu.Select(b => b.Caption));

@@ -78,7 +78,10 @@ namespace Plugin.App.Services
                 throw new DirectoryNotFoundException($"В архиве версии {version} нет сборки {buildName}");
 
             if (_process != null && !_process.HasExited)
+            {
                 _process.Kill();
+                _process.WaitForExit();
+            }
             if (Directory.Exists(AppDirectory))
                 Directory.Delete(AppDirectory, true);
             Directory.Move(build, AppDirectory);

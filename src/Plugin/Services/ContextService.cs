@@ -378,7 +378,7 @@ namespace Plugin.App.Services
                         GuestScreenContext.Order.Client = GetClientInfo(order);
 
                         if (GuestScreenContext.CurrentIikoScreen != nameof(IOrderPayScreen).Substring(1)
-                            && GuestScreenContext.Order?.Loyalty?.ExceptedDiscount != 0)
+                            && (GuestScreenContext.Order?.Loyalty?.ExceptedDiscount ?? 0) != 0)
                         {
                             GuestScreenContext.Order.DiscountAmount += GuestScreenContext.Order.Loyalty.ExceptedDiscount;
                         }
