@@ -371,7 +371,7 @@ namespace Plugin.App.Services
                             order?.Number, order?.Id, sw.Elapsed.TotalMilliseconds);
                         
                         GuestScreenContext.Order.Id = order.Id;
-                        GuestScreenContext.Order.Number = GerOrderNumber(order);
+                        GuestScreenContext.Order.Number = GetOrderNumber(order);
                         GuestScreenContext.Order.Status = order.Status;
                         GuestScreenContext.Order.OrderItems = GetItemsFromOrder(order);
                         GuestScreenContext.Order.DiscountAmount = GetDiscountAmount(order);
@@ -398,7 +398,7 @@ namespace Plugin.App.Services
             }, $"Изменение контекста заказа {order?.Number}:{order?.Id}");
         }
 
-        private string GerOrderNumber(IOrder order)
+        private string GetOrderNumber(IOrder order)
         {
             if (order == null) return null;
             if (_configurationService.Get().AppSettings.ShowShortOrderNumber)
