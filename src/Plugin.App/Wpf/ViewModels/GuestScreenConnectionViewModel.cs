@@ -90,7 +90,7 @@ public partial class GuestScreenConnectionViewModel : ReactiveObject, IRoutableV
         QRCodeImage = null;
         QRCodeValue = QRLoadingMessage;
 
-        var generateTime = ((ConfigurationService<GuestScreenConfig>)_configurationService).Get().AppSettings.QRCodeExpirationTime;
+        var generateTime = _configurationService.Get().AppSettings.QRCodeExpirationTime;
 
         if (generateTime <= 0)
             generateTime = 5;
@@ -207,8 +207,7 @@ public partial class GuestScreenConnectionViewModel : ReactiveObject, IRoutableV
                 Dispatcher.Invoke(() =>
                 {
                     _compositeDisposable?.Dispose();
-                    ((Window)((AppRouterScreen)HostScreen).View)
-                        .Close();
+                    ((AppRouterScreen)HostScreen).View.Close();
                 });
             }, _tokenSource.Token);
         }, RxApp.MainThreadScheduler);
