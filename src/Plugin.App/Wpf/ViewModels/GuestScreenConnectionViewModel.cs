@@ -100,8 +100,9 @@ public partial class GuestScreenConnectionViewModel : ReactiveObject, IRoutableV
 
         _payload = GeneratePayload(terminalServiceConfiguration, operationService, _qrExpirationTime);
 
-        Observable
-            .Concat(Observable.Select(Observable.Timer(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), RxApp.MainThreadScheduler), _ => Observable.FromAsync(() => RunQrCodeTickAsync())))
+        Observable.Timer(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), RxApp.MainThreadScheduler)
+            .Select(_ => Observable.FromAsync(() => RunQrCodeTickAsync()))
+            .Concat()
             .Subscribe(_ => { }, ex => _logger.Error(ex, "QR Tick failed"), () => _logger.Information("QR Tick stream completed"))
             .DisposeWith(_compositeDisposable);
         
