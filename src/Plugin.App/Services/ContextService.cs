@@ -432,8 +432,7 @@ namespace Plugin.App.Services
 
         private void InitializeOrder()
         {
-	        var ctx = GuestScreenContext;
-	        ctx.Order ??= new Order
+	        GuestScreenContext.Order ??= new Order
 	        {
 		        Client = new Client(),
 		        Loyalty = new LoyaltyData()
@@ -441,8 +440,7 @@ namespace Plugin.App.Services
         }
         private decimal GetDiscountAmount(IOrder order)
         {
-            var orderAppliedDiscounts = order.AppliedDiscounts;
-            return orderAppliedDiscounts?.Sum(x => x.DiscountSum) ?? 0m;
+            return order.AppliedDiscounts?.Sum(x => x.DiscountSum) ?? 0m;
         }
 
         public void NotifyChanged(bool force = false)
@@ -477,18 +475,12 @@ namespace Plugin.App.Services
             if (customerId == default)
                 return null;
 
-            var client = _operationService.TryGetClientById(customerId);
-            if (client == null)
-                return null;
-
-            return client;
+            return _operationService.TryGetClientById(customerId);
         }
 
         private List<OrderItem> GetItemsFromOrder(IOrder order)
         {
-            var orderItems = order.Items;
-
-            return orderItems?.Where(item => !item.Deleted)
+            return order.Items?.Where(item => !item.Deleted)
                 .Select(item =>
                 {
                     try
